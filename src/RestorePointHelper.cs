@@ -115,7 +115,7 @@ public class RestorePointHelper
             try
             {
                 // WMI namespace that holds the SystemRestore class.
-                ManagementScope managementScope = new ManagementScope(@"\\root\default");
+                ManagementScope managementScope = new ManagementScope(@"\\.\root\default");
                 managementScope.Connect();
 
                 // Query the System Restore method.
@@ -206,7 +206,7 @@ public class RestorePointHelper
     {
         bool isRestorePointCreated = false;
 
-        ManagementScope managementScope = new ManagementScope(@"\\root\default");
+        ManagementScope managementScope = new ManagementScope(@"\\.\root\default");
         managementScope.Connect();
 
         // Get restore point object.
@@ -294,7 +294,7 @@ public class RestorePointHelper
                 QueryString = "select * from " + "SystemRestore"
             };
 
-            ManagementScope managementScope = new ManagementScope(@"\\root\default");
+            ManagementScope managementScope = new ManagementScope(@"\\.\root\default");
             managementScope.Connect();
 
             try
