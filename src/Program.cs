@@ -23,9 +23,12 @@ class Program
         Dictionary<string, string> arguments = ParseArguments(args);
         string name = arguments["restorePointName"];
         string type = arguments["restorePointType"];
-        // Accepts an enum member name or a number; an unknown value throws here instead of
-        // producing an exit code.
-        RestorePointType restorePointType = (RestorePointType)Enum.Parse(typeof(RestorePointType), type);
+        // Accepts an enum member name or a number; anything else is malformed.
+        if (!Enum.TryParse(type, out RestorePointType restorePointType))
+        {
+            Environment.Exit((int)StatusCode.ArgumentsInvalid);
+            return;
+        }
 
         RestorePointHelper restorePointHelper = new RestorePointHelper();
         var statusCode = restorePointHelper.CreateSystemRestorePoint(name, restorePointType);
@@ -49,9 +52,7 @@ class Program
             return null;
         }
 
-        // Replace removes every "--", not just the prefix, so a value containing "--" loses it
-        // too.
-        var stripped = args.Where(a => a.StartsWith("--")).Select(a => a.Replace("--", "")).ToArray();
+        var stripped = args.Where(a => a.StartsWith("--")).Select(a => a.Substring(2)).ToArray();
         if (stripped.Length != 2)
         {
             Environment.Exit((int)StatusCode.ArgumentsInvalid);
