@@ -176,6 +176,10 @@ public class RestorePointHelper
                         statusCode = StatusCode.Error;
                     }
                 }
+                else
+                {
+                    statusCode = StatusCode.RestorePointNotCreated;
+                }
             }
             catch (Exception)
             {
@@ -188,7 +192,6 @@ public class RestorePointHelper
         }
         catch (Exception)
         {
-            // Any other nonzero return from CreateRestorePoint leaves the status at OK.
             statusCode = StatusCode.Error;
         }
 

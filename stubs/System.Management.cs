@@ -3,7 +3,8 @@
 // folder WINDOWS_STUB_DIR names (else windows-stub under the temp folder), one a line:
 // CreationTime TAB RestorePointType TAB EventType TAB Description, CreationTime a WMI datetime.
 // CreateRestorePoint returns 1058 when the stand-in registry holds DisableSR=dword:1 under
-// Software\Microsoft\Windows NT\CurrentVersion\SystemRestore.
+// Software\Microsoft\Windows NT\CurrentVersion\SystemRestore, and 1359 (ERROR_INTERNAL_ERROR)
+// when it cannot record the point.
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Globalization;
@@ -113,8 +114,17 @@ public class ManagementClass : IDisposable
         DateTimeOffset now = DateTimeOffset.Now;
         string creationTime = now.ToString("yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture)
             + (now.Offset < TimeSpan.Zero ? "-" : "+") + Math.Abs(now.Offset.TotalMinutes).ToString("000", CultureInfo.InvariantCulture);
-        Directory.CreateDirectory(Path.GetDirectoryName(ManagementObject.StoreFile));
-        File.AppendAllText(ManagementObject.StoreFile, string.Join("\t", creationTime, args[1], args[2], args[0]) + "\n");
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ManagementObject.StoreFile));
+            File.AppendAllText(ManagementObject.StoreFile, string.Join("\t", creationTime, args[1], args[2], args[0]) + "\n");
+        }
+        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+        {
+            // ERROR_INTERNAL_ERROR: the point could not be recorded.
+            return 1359;
+        }
+
         return 0;
     }
 

@@ -97,4 +97,32 @@ public class ProgramTests : IDisposable
         Assert.Equal(0, Run(Type, @"--restorePointName=It's C:\Setup"));
         Assert.EndsWith("\tIt's C:\\Setup", Assert.Single(Points));
     }
+
+    [Fact]
+    public void NameKeepsInnerDoubleDash()
+    {
+        Assert.Equal(0, Run(Type, "--restorePointName=Pre--install"));
+        Assert.EndsWith("\tPre--install", Assert.Single(Points));
+    }
+
+    [Fact]
+    public void UnknownTypeExitsWithArgumentsInvalid()
+    {
+        Assert.Equal(5, Run("--restorePointType=NOT_A_TYPE", "--restorePointName=Before install"));
+    }
+
+    [Fact]
+    public void UnrecordedPointExitsWithRestorePointNotCreated()
+    {
+        // The stand-in cannot record a point when its folder is a regular file.
+        File.WriteAllText(stubDir, "");
+        try
+        {
+            Assert.Equal(2, Run(Type, "--restorePointName=Before install"));
+        }
+        finally
+        {
+            File.Delete(stubDir);
+        }
+    }
 }
