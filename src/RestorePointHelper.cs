@@ -274,7 +274,7 @@ public class RestorePointHelper
         // Default interval of 1440 minutes (24 hours); on Windows 8 and later a DWORD registry
         // value overrides it.
         int lastRestorePointPeriod = 1440;
-        bool initial = true;
+        bool canCreate = true;
 
         // Version 6.2 is Windows 8. Older systems skip the check and always allow creation.
         if (osVersion.Major > 6 || (osVersion.Major == 6 && osVersion.Minor >= 2))  // Windows 8 or newer
@@ -324,20 +324,20 @@ public class RestorePointHelper
 
                 // Example: the last point at 09:00 with a start at 10:30 gives 90 minutes, which
                 // is below 1440, so creation is refused.
-                initial = startTime.Subtract(lastRestorePoint).TotalMinutes >= lastRestorePointPeriod;
+                canCreate = startTime.Subtract(lastRestorePoint).TotalMinutes >= lastRestorePointPeriod;
             }
             catch (ManagementException)
             {
                 // Query failures allow creation instead of blocking it.
-                initial = true;
+                canCreate = true;
             }
             catch (COMException)
             {
-                initial = true;
+                canCreate = true;
             }
         }
 
-        return initial;
+        return canCreate;
     }
 
     #endregion
