@@ -146,8 +146,7 @@ public class RestorePointHelper
                 {
                     statusCode = StatusCode.RestorePointNotEnabled;
                 }
-                else if (returnValue == STATUS_CODE_SUCCESS ||
-                    (returnValue == ERROR_CODE_SERVICE_DISABLED))
+                else if (returnValue == STATUS_CODE_SUCCESS)
                 {
                     //this will allow up to 10 seconds for the restore point to be created, if not fail. 
                     int counter = 0;
